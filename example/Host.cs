@@ -104,10 +104,11 @@ public static class Host
     {
         return string.Join(", ", boat.GetComponentsInChildren<Behold.Pirates.PirateWeaponVisual>(true).Select(gunner =>
         {
-            var lamp = gunner.GetComponentsInChildren<Light>(true).Any(l => l.intensity > 0);
+            var lamps = gunner.GetComponentsInChildren<Light>(true);
             var rotor = gunner.GetComponentsInChildren<Transform>(true).First(t => t.name == "Rotor");
             var minigun = gunner.GetComponentsInChildren<AudioSource>(true).Any(a => a.isPlaying);
-            return string.Format("weapon {0}, lamp {1}, rotor {2:F0} deg, minigun sound {3}", gunner.Weapon.ID, lamp ? "lit" : "off",
+            return string.Format("weapon {0}, lamp {1}, rotor {2:F0} deg, minigun sound {3}", gunner.Weapon.ID,
+                lamps.Length == 0 ? "none" : lamps.Any(l => l.intensity > 0) ? "lit" : "off",
                 rotor.localEulerAngles.z, minigun ? "playing" : "off");
         }));
     }
