@@ -4,17 +4,26 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Behold.Pirates;
 using BepInEx.Bootstrap;
 using FishNet.Managing;
 using FishNet.Object.Synchronizing;
+using FishNet.Serializing;
 using HarmonyLib;
 using JALTANIX.BeholdCompatibility;
 using TORTENEX.DLC.JALTANIX.Core;
 using UnityEngine;
 using Xunit;
 using AddonPlugin = TORTENEX.DLC.JALTANIX.BeholdPiratesAddon.Plugin;
+using State = TORTENEX.DLC.JALTANIX.BeholdPiratesAddon.JaltanixPirateState;
+
+namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
+{
+    /// <summary>The add-on's broadcast as it goes over the wire, so that a test can send what a faulty server would.</summary>
+    public struct JaltanixPirateState : FishNet.Broadcast.IBroadcast { public int Boat, Health; public byte Phase; public byte[] Weapons; }
+}
 
 [CollectionDefinition("host")]
 public class HostCollection : ICollectionFixture<HostFixture> { }
@@ -205,6 +214,37 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public async Task Client_KeepsOnlyValidLoadoutsAndThoseForBoatsSpawnedLater_AndPresentsAim()
+    {
+        GenericWriter<State>.SetWrite((w, state) =>
+        {
+            w.WriteInt32(state.Boat); w.WriteInt32(state.Health); w.WriteUInt8Unpacked(0); w.WriteUInt8Unpacked(state.Phase); w.WriteVector3(Vector3.zero);
+            w.WriteUInt8Unpacked((byte)state.Weapons.Length); foreach (var id in state.Weapons) w.WriteUInt8Unpacked(id);
+        });
+        var client = ProcessTests.Example("client", host.Port.ToString(), "8");
+        for (var frame = 0; frame < 500 && host.Net.ServerManager.Clients.Count == 0; frame++) Host.Run(host.Net, Host.Step, true);
+        var boats = Enumerable.Range(0, 5).Select(i => new GameObject("boat").AddComponent<Boat>()).ToArray();
+        foreach (var boat in boats.Take(4)) host.Net.ServerManager.Spawn(boat);
+        var loadouts = new[] { new byte[] { 7 }, new byte[] { 246 }, new byte[] { 246, 244, 242 }, new byte[] { 244 }, new byte[] { 246 } };
+        for (var i = 0; i < 5; i++)
+            host.Net.ServerManager.Broadcast(new State { Boat = boats[3].ObjectId + i - 3, Health = i == 1 ? 5201 : 1600, Phase = 255, Weapons = loadouts[i] });
+        Host.Run(host.Net, 1, true);
+        host.Net.ServerManager.Spawn(boats[4]);
+        for (var i = 0; i < 70; i++)
+        {
+            host.Net.ServerManager.Broadcast(new State { Boat = boats[4].ObjectId, Phase = 1, Weapons = new byte[] { 246 } });
+            Host.Run(host.Net, .1f, true);
+        }
+        var lines = await client;
+        Assert.Single(lines, l => l.Contains("Dropped a"));
+        var crews = lines.Where(l => l.Contains("client:")).Reverse().Take(2).Select(line => Regex.Matches(line, @"#(\d+) at \d+ m, crew \[([^\]]*)")
+            .ToDictionary(m => int.Parse(m.Groups[1].Value), m => m.Groups[2].Value)).ToArray();
+        Assert.Equal(new[] { "", "", "", "weapon 244" }, boats.Take(4).Select(b => crews[0][b.ObjectId].Split(',')[0]));
+        Assert.All(crews, crew => Assert.Matches("^weapon 246, lamp lit, rotor \\d+ deg, minigun sound playing$", crew[boats[4].ObjectId]));
+        Assert.NotEqual(crews[0][boats[4].ObjectId], crews[1][boats[4].ObjectId]);
+    }
+
+    [Fact]
     public void Cleanup_RemovedBoatsAndEndedSessionsAreForgotten()
     {
         Tier(8);
@@ -227,7 +267,7 @@ public sealed class JobTests : IDisposable
 /// <summary>What needs a fresh process: the start run as a child, on a free loopback port.</summary>
 public sealed class ProcessTests
 {
-    static Task<string[]> Example(params string[] args)
+    internal static Task<string[]> Example(params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
@@ -256,8 +296,5 @@ public sealed class ProcessTests
         var weapon = (await server).Last(l => l.Contains("weapon 24"));
         Assert.Contains(client, l => l.Contains(weapon.Contains("weapon 246") ? "weapon 246" : "weapon 244"));
         Assert.Contains(client, l => l.Contains("lamp lit") || l.Contains("lamp off"));
-        if (!weapon.Contains("weapon 246")) return;
-        Assert.Contains(client, l => l.Contains("minigun sound playing"));
-        Assert.True(client.Select(l => l.Substring(l.IndexOf("rotor"))).Distinct().Count() > 2);
     }
 }

@@ -250,8 +250,9 @@ namespace Behold.Pirates
         public static void SpawnLivingCreature(PirateCrewHealth crew)
         {
             var creature = crew.gameObject.AddComponent<Creature>();
-            Traverse.Create(creature).Field("_maxHp").SetValue(crew.MaxHealth);
-            Traverse.Create(crew).Field("_creature").SetValue(creature);
+            var traverse = Traverse.Create(crew);
+            Traverse.Create(creature).Field("_maxHp").SetValue(traverse.Field("_maxHealth").GetValue());
+            traverse.Field("_creature").SetValue(creature);
         }
     }
 
