@@ -90,7 +90,7 @@ public static class Host
         }
     }
 
-    public static string Status(NetworkManager net)
+    static string Status(NetworkManager net)
     {
         var player = UnityEngine.Object.FindObjectsByType<Player>(FindObjectsInactive.Exclude).FirstOrDefault();
         var boats = UnityEngine.Object.FindObjectsByType<Boat>(FindObjectsInactive.Exclude);

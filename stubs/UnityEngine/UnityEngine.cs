@@ -209,7 +209,6 @@ namespace UnityEngine
             double t = maxRadiansDelta / angle, sin = Math.Sin(angle);
             return (from * (float)(Math.Sin((1 - t) * angle) / sin) + to * (float)(Math.Sin(t * angle) / sin)) * length;
         }
-        public override string ToString() { return string.Format("({0:F1}, {1:F1}, {2:F1})", x, y, z); }
     }
 
     public static class Mathf
