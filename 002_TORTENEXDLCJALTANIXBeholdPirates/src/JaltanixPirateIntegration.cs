@@ -106,9 +106,10 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon {
             if(!rotor)rotor=GetComponentsInChildren<Transform>(true).FirstOrDefault(t=>t.name=="Rotor");
             var run=JaltanixPirateApi.MinigunAudio(0);var spin=JaltanixPirateApi.MinigunAudio(1);var stop=JaltanixPirateApi.MinigunAudio(2);
             if(!run)return;if(!motor){motor=gameObject.AddComponent<AudioSource>();motor.spatialBlend=1;motor.minDistance=3;motor.maxDistance=90;motor.volume=.32f;motor.loop=true;motor.clip=run;}
-            // Sounds start or stop only when the phase changes, not on repeated calls with the
-            // same phase.
-            if(previous!=phase){if(phase==1){if(spin)motor.PlayOneShot(spin);motor.Play();}else if(phase==3){motor.Stop();if(stop)motor.PlayOneShot(stop);}}}
+            // The spin and stop sounds play only when the phase changes. The motor loop starts
+            // again in phases 1 and 2 when a lapse has stopped it.
+            if(previous!=phase){if(phase==1){if(spin)motor.PlayOneShot(spin);motor.Play();}else if(phase==3){motor.Stop();if(stop)motor.PlayOneShot(stop);}}
+            if(phase!=3&&!motor.isPlaying)motor.Play();}
         void Update(){bool lit=phase==1&&Time.time<until;if(lamp)lamp.intensity=lit?1.3f:0;
             // The rotor spins at 700 degrees per second in phase 1 and 1800 in phase 2.
             if(rotor&&Time.time<until)if(phase==1||phase==2)rotor.Rotate(0,0,(phase==1?700:1800)*Time.deltaTime,Space.Self);
