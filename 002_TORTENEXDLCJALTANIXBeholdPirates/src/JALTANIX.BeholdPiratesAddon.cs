@@ -8,9 +8,7 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
     using BepInEx;
     using BepInEx.Bootstrap;
     using BepInEx.Configuration;
-    using FishNet.Broadcast;
     using FishNet.Managing;
-    using FishNet.Object;
     using FishNet.Serializing;
     using FishNet.Transporting;
     using global::TORTENEX.DLC.JALTANIX.Core;

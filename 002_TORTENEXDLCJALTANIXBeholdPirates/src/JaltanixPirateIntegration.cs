@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
-using FishNet;
 using FishNet.Broadcast;
-using FishNet.Connection;
 using FishNet.Managing;
-using FishNet.Serializing;
-using FishNet.Transporting;
 using HarmonyLib;
 using TORTENEX.DLC.JALTANIX.Core;
 using UnityEngine;
