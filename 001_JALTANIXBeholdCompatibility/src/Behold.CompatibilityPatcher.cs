@@ -107,8 +107,8 @@ public static class Patcher
             attributes.argumentTypes = argumentTypes;
             foreach (object collectedMethod in (IEnumerable)PatchMethods.GetValue(__instance))
             {
-                FieldInfo harmonyMethod = AccessTools.Field(collectedMethod.GetType(), "info");
-                ((HarmonyMethod)harmonyMethod.GetValue(collectedMethod)).argumentTypes = argumentTypes;
+                FieldInfo info = AccessTools.Field(collectedMethod.GetType(), "info");
+                ((HarmonyMethod)info.GetValue(collectedMethod)).argumentTypes = argumentTypes;
             }
         }
         return true;

@@ -17,7 +17,7 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
 
     internal static class JaltanixPirateIntegration
     {
-        private static Harmony patch;
+        private static Harmony harmony;
         private static Type encounter, definition, support, controller, health, visual, animator;
         private static readonly Dictionary<Boat, byte[]> loadouts = new Dictionary<Boat, byte[]>();
         private static readonly Dictionary<Boat, float> pursuitStarted = new Dictionary<Boat, float>();
@@ -56,7 +56,7 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
                 ? (MethodBase)AccessTools.Constructor(t, signature, false)
                 : signature == null ? AccessTools.Method(t, name) : AccessTools.Method(t, name, signature);
             if (m == null) throw new MissingMethodException(t.FullName, name);
-            patch.Patch(m, before == null ? null : new HarmonyMethod(typeof(JaltanixPirateIntegration), before),
+            harmony.Patch(m, before == null ? null : new HarmonyMethod(typeof(JaltanixPirateIntegration), before),
                 after == null ? null : new HarmonyMethod(typeof(JaltanixPirateIntegration), after));
         }
         private static void TryInstall()
@@ -84,9 +84,9 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
                 health = pirates.GetType("Behold.Pirates.PirateCrewHealth", true);
                 visual = pirates.GetType("Behold.Pirates.PirateWeaponVisual", true);
                 animator = pirates.GetType("Behold.Pirates.PirateCrewAnimator", true);
-                patch = new Harmony("jaltanix.pirates.integration");
-                var open = pirates.GetType("Behold.Pirates.OpenSeaConfig", true);
-                Hook(open, ".ctor", null, "Configure", new[] { typeof(ConfigFile) }); Hook(open, "get_StreamModeEnabled", "ConfigStreamModeEnabled");
+                harmony = new Harmony("jaltanix.pirates.integration");
+                var openSeaConfig = pirates.GetType("Behold.Pirates.OpenSeaConfig", true);
+                Hook(openSeaConfig, ".ctor", null, "Configure", new[] { typeof(ConfigFile) }); Hook(openSeaConfig, "get_StreamModeEnabled", "ConfigStreamModeEnabled");
                 Hook(encounter, "FindPirateWeapons", "Weapons");
                 Hook(encounter, "TrySpawnPirates", "EncounterBefore", "EncounterAfter");
                 Hook(encounter, "SpawnPirateBoatAt", "SpawnBefore", "SpawnAfter");
@@ -97,15 +97,15 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
                 Hook(controller, "FireAt", "Fire"); Hook(controller, "OnDestroy", null, "DestroyController"); Hook(controller, "FindClosestOceanPlayer", null, "Target");
                 Hook(health, "Initialize", "CrewBefore", "CrewAfter"); Hook(health, "get_MaxHealth", null, "CrewHealth");
                 Hook(pirates.GetType("Behold.Pirates.PirateCollectibleSupport", true), "SpawnLivingCreature", null, "CrewValue");
-                PluginInfo p; object settings, boundaries;
+                PluginInfo p; object settings, boundary;
                 // Settings and boundary are also read from an already running plugin, since its
                 // config may have been built before the constructor hook existed.
                 if (Chainloader.PluginInfos.TryGetValue("behold.howtofish.pirates", out p) && p.Instance)
                 {
                     settings = AccessTools.Field(plugin, "_settings").GetValue(p.Instance);
                     if (settings != null) Configure(settings);
-                    boundaries = AccessTools.Field(plugin, "_openSeaBoundary").GetValue(p.Instance);
-                    if (boundaries != null) JaltanixPirateSettings.ConfigureBoundary(boundaries);
+                    boundary = AccessTools.Field(plugin, "_openSeaBoundary").GetValue(p.Instance);
+                    if (boundary != null) JaltanixPirateSettings.ConfigureBoundary(boundary);
                 }
                 installed = true;
                 Debug.Log("[JALTANIX pirates] Behold 0.14.1 adapter installed; native travel/boats/projectiles retained; JALTANIX loadouts and firing policy enforced");
@@ -116,9 +116,9 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
                 // so no encounters run.
                 failed = true; installed = false; JaltanixPirateSettings.Shutdown();
                 Debug.LogError("[JALTANIX pirates] Integration unavailable; pirate encounters disabled: " + ex);
-                if (patch != null) patch.UnpatchSelf();
+                if (harmony != null) harmony.UnpatchSelf();
                 encounter = pirates.GetType("Behold.Pirates.PirateEncounterController", false);
-                if (encounter != null) { patch = new Harmony("jaltanix.pirates.integration"); Hook(encounter, "Update", "Disable"); }
+                if (encounter != null) { harmony = new Harmony("jaltanix.pirates.integration"); Hook(encounter, "Update", "Disable"); }
             }
         }
         private static bool Disable() { return false; }
@@ -421,7 +421,7 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
         {
             if (observing) AppDomain.CurrentDomain.AssemblyLoad -= Loaded;
             observing = false;
-            if (patch != null) patch.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchSelf();
             JaltanixPirateSettings.Shutdown();
             if (net) net.ClientManager.UnregisterBroadcast<JaltanixPirateState>(Receive);
             net = null; loadouts.Clear(); pursuitStarted.Clear(); healthBudgets.Clear(); salePrices.Clear(); pending.Clear(); installed = false;

@@ -24,7 +24,7 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon {
             if(info.Metadata.Version != new Version(0,14,1) || !Harmony.HasAnyPatches("jaltanix.behold.startup.compatibility")){if(!reported){reported=true;Logger.LogWarning("Behold 0.14.1 and the addon's startup compatibility patcher are required; pirate integration inactive.");}return;}
             // A missing or still-null field means Behold hasn't finished initializing, so this
             // waits for the next retry.
-            var i = info.Instance; var type=i.GetType(); foreach(var need in new[]{"_settings","_openSeaBoundary","_pirateEncounterController"}){var field=AccessTools.Field(type,need); if(field==null||field.GetValue(i)==null){ReportInactive();return;}}
+            var instance = info.Instance; var type=instance.GetType(); foreach(var need in new[]{"_settings","_openSeaBoundary","_pirateEncounterController"}){var field=AccessTools.Field(type,need); if(field==null||field.GetValue(instance)==null){ReportInactive();return;}}
             // Shutdown undoes any settings already enforced before a failure. Active stays false,
             // so Update tries again.
             try{if(JaltanixPirateIntegration.Install()){active=true;Logger.LogInfo("Optional Behold integration activated after framework initialization");}}catch(Exception ex){JaltanixPirateIntegration.Shutdown();Logger.LogWarning("Optional Behold integration remains disabled: "+ex.Message);}}
