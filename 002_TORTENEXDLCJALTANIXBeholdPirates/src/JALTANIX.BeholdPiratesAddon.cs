@@ -298,11 +298,8 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
             // the second vector argument is zeroed.
             __args[2] = aimPoint; __args[3] = Vector3.zero;
             if (!shooterHealth || !(bool)Property(shooterHealth, "Alive")) return false;
-            if (shooterHealth)
-            {
-                var a = shooterHealth.GetComponent(animator);
-                if (a) AccessTools.Method(animator, "SetAimTarget").Invoke(a, new object[] { aimPoint });
-            }
+            var a = shooterHealth.GetComponent(animator);
+            if (a) AccessTools.Method(animator, "SetAimTarget").Invoke(a, new object[] { aimPoint });
             var index = (int)Field(shooter, "ShooterIndex");
             Present(boat, index, s.Phase, aimPoint, weapon.ID);
             // Aim broadcasts are throttled to one per 0.15 s per shooter. They are sent unreliably
