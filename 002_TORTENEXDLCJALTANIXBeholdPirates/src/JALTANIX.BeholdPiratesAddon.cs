@@ -11,7 +11,7 @@ namespace TORTENEX.DLC.JALTANIX.BeholdPiratesAddon
     using FishNet.Managing;
     using FishNet.Serializing;
     using FishNet.Transporting;
-    using global::TORTENEX.DLC.JALTANIX.Core;
+    using TORTENEX.DLC.JALTANIX.Core;
     using HarmonyLib;
     using UnityEngine;
 
