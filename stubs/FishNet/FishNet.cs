@@ -23,7 +23,6 @@ namespace FishNet
         public static NetworkManager NetworkManager { get { return NetworkManager.Instances.FirstOrDefault(); } }
         public static ServerManager ServerManager { get { return NetworkManager?.ServerManager; } }
         public static bool IsServerStarted { get { return NetworkManager && NetworkManager.IsServerStarted; } }
-        public static bool IsClientStarted { get { return NetworkManager && NetworkManager.IsClientStarted; } }
     }
 }
 
@@ -41,8 +40,7 @@ namespace FishNet.Connection
 {
     public sealed class NetworkConnection
     {
-        internal NetworkConnection(int clientId, IPEndPoint endPoint) { ClientId = clientId; EndPoint = endPoint; }
-        public int ClientId { get; }
+        internal NetworkConnection(IPEndPoint endPoint) { EndPoint = endPoint; }
         internal IPEndPoint EndPoint { get; }
     }
 }
@@ -182,7 +180,7 @@ namespace FishNet.Managing
         {
             if (reader.ReadUInt8Unpacked() != Hello) return;
             var client = Clients.FirstOrDefault(c => c.EndPoint.Equals(from));
-            if (client == null) Clients.Add(client = new NetworkConnection(Clients.Count, from));
+            if (client == null) Clients.Add(client = new NetworkConnection(from));
             Send(Packet(Welcome), from);
             foreach (var networkBehaviour in spawned) if (networkBehaviour) Replicate(networkBehaviour, client);
         }
